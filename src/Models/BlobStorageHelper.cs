@@ -24,8 +24,8 @@ namespace DorriRa.Models
         //stable version
         static string containerSa1Name = "prod-fws";
         static string containerSa2Name = "sa2fws";
-        static string fwUpdateSm2Json = "https://norribex.blob.core.windows.net/sa2fws/sa2FwUpdater.json";
-        static string connectionString = "DefaultEndpointsProtocol=https;AccountName=norribex;AccountKey=<storage-account-key>;EndpointSuffix=core.windows.net";
+        static string fwUpdateSm2Json = Environment.GetEnvironmentVariable("DORRIRA_SA2_FW_UPDATE_JSON") ?? "https://norribex.blob.core.windows.net/sa2fws/sa2FwUpdater.json";
+        static string connectionString = Environment.GetEnvironmentVariable("DORRIRA_STORAGE_CONNECTION_STRING") ?? "DefaultEndpointsProtocol=https;AccountName=norribex;AccountKey=<storage-account-key>;EndpointSuffix=core.windows.net";
 
         /// <summary>
         /// Empty until a download finds a matching blob; reset to empty at the start of every
