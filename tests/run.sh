@@ -4,9 +4,9 @@
 set -eu
 cd "$(dirname "$0")"
 npm ci --no-audit --no-fund --loglevel=error
-node node_modules/azurite/dist/src/blob/main.js --blobHost 127.0.0.1 --blobPort 10000 --inMemoryPersistence --silent &
+node node_modules/azurite/dist/src/blob/main.js --blobHost 127.0.0.1 --blobPort 10000 --inMemoryPersistence --disableTelemetry --silent &
 azurite=$!
-trap 'kill $azurite' EXIT
+trap 'kill $azurite; wait $azurite' EXIT
 for i in $(seq 50); do
     (echo > /dev/tcp/127.0.0.1/10000) 2>/dev/null && break
     sleep 0.2
