@@ -41,7 +41,7 @@ namespace DorriRa.Tests
         {
             Assert.Null(await helper.ParseHttpResponse<List<FotaInfoModel>>(Response(HttpStatusCode.OK, "{\"error\":\"AuthInvalid\"}")));
         }
-    
+
         private static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
