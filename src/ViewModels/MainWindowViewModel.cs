@@ -444,10 +444,18 @@ namespace DorriRa.ViewModels
             ProcessSmAfterDelay();
         }
 
+        private bool smRefreshPending = false;
         private async Task ProcessSmAfterDelay()
         {
+            // One poll chain at a time: a ConnectUSB entered again while a poll is pending (Previous
+            // then Next) joins that poll, and the chain ends once the wizard has left ConnectUSB.
+            if (smRefreshPending)
+                return;
+            smRefreshPending = true;
             await Task.Delay(200);
-            ProcessStateMachine();
+            smRefreshPending = false;
+            if (wizardSM == WizardSM.ConnectUSB)
+                ProcessStateMachine();
         }
 
         /// <summary>
