@@ -543,6 +543,8 @@ namespace DorriRa.ViewModels
 
             String avrDudeFileName = AppDomain.CurrentDomain.BaseDirectory + "\\avrdude\\avrdude.exe";
 
+            // The previous attempt's avrdude has exited by now; release it before the next one.
+            process?.Dispose();
             process = new System.Diagnostics.Process();
             ProcessStartInfo startInfo = new ProcessStartInfo();
             startInfo.WindowStyle = ProcessWindowStyle.Minimized;
