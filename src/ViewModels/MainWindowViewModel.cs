@@ -472,19 +472,19 @@ namespace DorriRa.ViewModels
             var _rx = new Regex(pattern, RegexOptions.IgnoreCase);
             List<String> comports = new List<string>();
             RegistryKey rk1 = Registry.LocalMachine;
-            RegistryKey rk2 = rk1.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum");
+            using RegistryKey rk2 = rk1.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum");
             foreach (String s3 in rk2.GetSubKeyNames())
             {
-                RegistryKey rk3 = rk2.OpenSubKey(s3);
+                using RegistryKey rk3 = rk2.OpenSubKey(s3);
                 foreach (String s in rk3.GetSubKeyNames())
                 {
                     if (_rx.Match(s).Success)
                     {
-                        RegistryKey rk4 = rk3.OpenSubKey(s);
+                        using RegistryKey rk4 = rk3.OpenSubKey(s);
                         foreach (String s2 in rk4.GetSubKeyNames())
                         {
-                            RegistryKey rk5 = rk4.OpenSubKey(s2);
-                            RegistryKey rk6 = rk5.OpenSubKey("Device Parameters");
+                            using RegistryKey rk5 = rk4.OpenSubKey(s2);
+                            using RegistryKey rk6 = rk5.OpenSubKey("Device Parameters");
                             comports.Add((String)rk6.GetValue("PortName"));
                         }
                     }
