@@ -125,7 +125,8 @@ namespace DorriRa.Helpers
             else if (httpResponse?.StatusCode == HttpStatusCode.BadRequest)
             {
                 // For 400, the status and raw body are wrapped and round-tripped through JSON so T
-                // can be filled from them; if T lacks matching fields the result has defaults.
+                // can be filled from them; if T lacks matching fields the result has defaults, and
+                // if T cannot be read from an object (a list) the result is null.
                 BaseApiResponseModel baseRes = new BaseApiResponseModel();
                 baseRes.statusCode = (int)httpResponse.StatusCode;
                 var content = await httpResponse.Content.ReadAsStringAsync();
@@ -133,7 +134,13 @@ namespace DorriRa.Helpers
                 {
                     baseRes.error = content;
                 }
-                return JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(baseRes));
+                try
+                {
+                    return JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(baseRes));
+                }
+                catch (Exception e)
+                {
+                }
             }
 
             return _result;
