@@ -107,6 +107,7 @@ namespace DorriRa.Models
             }
             catch (Exception e)
             {
+                fwVer = "";
             }
             return null;
         }
@@ -161,6 +162,7 @@ namespace DorriRa.Models
             }
             catch (Exception e)
             {
+                fwVer = "";
             }
 
             return null;
