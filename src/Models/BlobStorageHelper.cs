@@ -24,7 +24,7 @@ namespace DorriRa.Models
         //stable version
         static string containerSa1Name = "prod-fws";
         static string containerSa2Name = "sa2fws";
-        static string fwUpdateSm2Json = Environment.GetEnvironmentVariable("DORRIRA_SA2_FW_UPDATE_JSON") ?? "https://norribex.blob.core.windows.net/sa2fws/sa2FwUpdater.json";
+        static string fwUpdateSa2Json = Environment.GetEnvironmentVariable("DORRIRA_SA2_FW_UPDATE_JSON") ?? "https://norribex.blob.core.windows.net/sa2fws/sa2FwUpdater.json";
         static string connectionString = Environment.GetEnvironmentVariable("DORRIRA_STORAGE_CONNECTION_STRING") ?? "DefaultEndpointsProtocol=https;AccountName=norribex;AccountKey=<storage-account-key>;EndpointSuffix=core.windows.net";
 
         /// <summary>
@@ -62,7 +62,7 @@ namespace DorriRa.Models
                     HttpRequestsHelpers _helper = new HttpRequestsHelpers();
                     // With no file name given, the first manifest entry decides which image is
                     // fetched.
-                    List<FotaInfoModel> _res = await _helper.GetFotaFwsInfo(fwUpdateSm2Json);
+                    List<FotaInfoModel> _res = await _helper.GetFotaFwsInfo(fwUpdateSa2Json);
                     if (_res == null || _res.Count <= 0)
                     {
                         return null;
