@@ -93,9 +93,9 @@ namespace DorriRa.Models
                         // Version is the text between the last underscore and the last dot:
                         // "fw_1.2.bin" gives "1.2". A name without an underscore yields an index
                         // of -1, so the substring starts at 0.
-                        int vuint8Index = fname.LastIndexOf("_");
-                        var lenghtEx = fname.LastIndexOf(".") - vuint8Index;
-                        fwVer = fname.Substring(vuint8Index + 1, lenghtEx - 1);
+                        int underscoreIndex = fname.LastIndexOf("_");
+                        var lengthToDot = fname.LastIndexOf(".") - underscoreIndex;
+                        fwVer = fname.Substring(underscoreIndex + 1, lengthToDot - 1);
 
                         // GetTempFileName creates an empty file, which is why the download uses
                         // FileMode.Create to overwrite it.
@@ -149,9 +149,9 @@ namespace DorriRa.Models
                     if (listblob.Count == 1)
                     {
                         string fname = listblob[0].Name;
-                        int vuint8Index = fname.LastIndexOf("_");
-                        var lenghtEx = fname.LastIndexOf(".") - vuint8Index;
-                        fwVer = fname.Substring(vuint8Index + 1, lenghtEx - 1);
+                        int underscoreIndex = fname.LastIndexOf("_");
+                        var lengthToDot = fname.LastIndexOf(".") - underscoreIndex;
+                        fwVer = fname.Substring(underscoreIndex + 1, lengthToDot - 1);
 
                         String destinationFile = Path.GetTempFileName();
                         await container.GetBlockBlobReference(fname).DownloadToFileAsync(destinationFile, FileMode.Create);
