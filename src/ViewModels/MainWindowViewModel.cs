@@ -287,8 +287,8 @@ namespace DorriRa.ViewModels
         {
             Application.Current.Dispatcher.Invoke((Action)(() =>
             {
-                UserMassageDialog uploadErrorDialog = new UserMassageDialog(Message);
-                uploadErrorDialog.ShowDialog();
+                UserMassageDialog userMassageDialog = new UserMassageDialog(Message);
+                userMassageDialog.ShowDialog();
             }));
         }
 
