@@ -268,7 +268,7 @@ namespace DorriRa.ViewModels
         /// </summary>
         private void MessageBoxUploadError()
         {
-            Application.Current.Dispatcher.Invoke((Action)( () =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 UploadErrorDialog uploadErrorDialog = new UploadErrorDialog();
                 uploadErrorDialog.ShowDialog();
@@ -277,7 +277,7 @@ namespace DorriRa.ViewModels
                     BlobStorageHelper.UploadLogFile(uploadErrorDialog.UserInput.Text);
                     
                 }
-            }));
+            });
         }
 
         /// <summary>
@@ -285,11 +285,11 @@ namespace DorriRa.ViewModels
         /// </summary>
         private void ShowMessageBox(string Message)
         {
-            Application.Current.Dispatcher.Invoke((Action)(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 UserMassageDialog userMassageDialog = new UserMassageDialog(Message);
                 userMassageDialog.ShowDialog();
-            }));
+            });
         }
 
         private void ProcessStateMachine()
