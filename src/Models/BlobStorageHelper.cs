@@ -46,15 +46,13 @@ namespace DorriRa.Models
         /// Returns the path of a temp file holding the image, or null when the manifest is empty,
         /// no blob matches, or any exception occurs.
         /// </summary>
-        public static async Task<string> DownloadSa2(String _filename = null)
+        public static async Task<string> DownloadSa2(String filename = null)
         {
             fwVer = "";
-            String filename = _filename;
             try
             {
                 CloudStorageAccount storageAccount = CloudStorageAccount.Parse(connectionString);
                 CloudBlobClient blobClient = storageAccount.CreateCloudBlobClient();
-                String containerStr = containerSa2Name;
 
                 //If no filename is provided, try to get from json
                 if (string.IsNullOrWhiteSpace(filename))
@@ -72,11 +70,11 @@ namespace DorriRa.Models
                     filename = _res[0].FwName.Split("/".ToCharArray()).Last();
                 }
 
-                CloudBlobContainer container = blobClient.GetContainerReference(containerStr);
+                CloudBlobContainer container = blobClient.GetContainerReference(containerSa2Name);
                 // The cast throws if the container holds any blob that is not a block blob; the
                 // catch below then turns that into null.
                 IEnumerable<CloudBlockBlob> blockslist =
-                blobClient.GetContainerReference(containerStr).ListBlobs(null,
+                blobClient.GetContainerReference(containerSa2Name).ListBlobs(null,
                     true, BlobListingDetails.All, null, null).Cast<CloudBlockBlob>();
 
                 if (blockslist != null)
@@ -178,9 +176,8 @@ namespace DorriRa.Models
             {
                 CloudStorageAccount storageAccount = CloudStorageAccount.Parse(connectionString);
                 CloudBlobClient blobClient = storageAccount.CreateCloudBlobClient();
-                string containerStr = logsContainerName;
 
-                CloudBlobContainer container = blobClient.GetContainerReference(containerStr);
+                CloudBlobContainer container = blobClient.GetContainerReference(logsContainerName);
 
                 string nowDate = (DateTime.Now).ToString("yyyy-MM-dd-HH_mm_ss");
                 // Default name carries a GUID so uploads in the same second do not collide.
@@ -195,7 +192,6 @@ namespace DorriRa.Models
                 }
 
                 //Get current file path
-                var _log = LogManager.GetLogger(typeof(App));
                 var fileAppender = ((Hierarchy)LogManager.GetRepository()).Root.Appenders.OfType<FileAppender>().FirstOrDefault();
                 // If there is no file appender the path is empty, File.Copy throws, and nothing is
                 // uploaded.
