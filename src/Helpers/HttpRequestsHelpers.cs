@@ -83,9 +83,6 @@ namespace DorriRa.Helpers
         /// </summary>
         public async Task<T> ParseHttpResponse<T>(HttpResponseMessage httpResponse) where T : class
         {
-            T _result;
-            _result = null;
-
             if (httpResponse?.StatusCode == HttpStatusCode.OK)
             {
                 var content = await httpResponse.Content.ReadAsStringAsync();
@@ -143,7 +140,7 @@ namespace DorriRa.Helpers
                 }
             }
 
-            return _result;
+            return null;
 
         }
     }
